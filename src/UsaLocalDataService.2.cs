@@ -360,7 +360,7 @@ namespace Telbeno.Lmo.UsaService
 							lmoEvent.EventTag = string.Empty;
 						}
 
-						comm.Parameters.AddWithValue("@eventTagId", Guid.NewGuid().ToString());
+						comm.Parameters.AddWithValue("@eventTagId", eventTagID = Guid.NewGuid().ToString());
 						comm.Parameters.AddWithValue("@EventTag", lmoEvent.EventTag);
 
 						try
