@@ -29,7 +29,7 @@ namespace Telbeno.Lmo.UsaService.Tests
 
         static bool prepared;
 
-        static void Prepare()
+        public static void Prepare()
         {
             if (prepared) return;
             string repo = AppDomain.CurrentDomain.BaseDirectory;
