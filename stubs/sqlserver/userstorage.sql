@@ -60,7 +60,32 @@ FROM LmoEvent e
     LEFT OUTER JOIN LmoPinnedItem p ON e.EventPin = p.PinID
     LEFT OUTER JOIN LmoNote n ON n.LmoNoteBelongsToLmoPinnedItem = p.PinID;
 
+CREATE OR REPLACE VIEW LmoPinRow AS
+SELECT t.PinID, t.Title, t.URL, t.Description, t.PinDateTime, t.RawText, t.Operation, t.SearchText,
+    COALESCE(c.CitationTitle, '') AS Citation, COALESCE(s.SignalTitle, '') AS SignalTitle, u.UserID AS PinnedByUser,
+    d.LmoDocumentID AS PinBelongsToLmoDocument, COALESCE(LEFT(n.LmoNoteBody, 250), '') AS NoteText,
+    COALESCE(n.LmoNoteDateTime, CAST('1900-01-01' AS DATETIME)) AS NoteDateTime, COALESCE(t.PinTrail, '') AS PinTrail,
+    COALESCE(t.PinEvent, '') AS PinEvent, COALESCE(c.CitationCaption, '') AS CitationCaption,
+    COALESCE(c.CitationUrl, '') AS CitationUrl, t.DeliveryURL, t.EmbedURL, d.IsShared
+FROM LmoPinnedItem t
+    INNER JOIN LmoUser u ON t.PinnedByUser = u.UserID
+    INNER JOIN LmoDocument d ON t.PinBelongsToLmoDocument = d.LmoDocumentID
+    LEFT OUTER JOIN LmoCitation c ON t.CitationID = c.CitationID
+    LEFT OUTER JOIN LmoSignal s ON t.SignalID = s.SignalID
+    LEFT OUTER JOIN LmoNote n ON n.LmoNoteBelongsToLmoPinnedItem = t.PinID;
+
 DELIMITER //
+
+-- A citation's row, made or updated; its id is the title without spaces, cut to 200 characters.
+CREATE OR REPLACE PROCEDURE spSaveCitation(IN Citation VARCHAR(500), IN CitationCaption VARCHAR(500), IN CitationUrl VARCHAR(1000))
+BEGIN
+    IF COALESCE(Citation, '') <> '' THEN
+        INSERT INTO LmoCitation (CitationID, CitationTitle, CitationCaption, CitationUrl, ShepSignalUrl)
+        VALUES (LEFT(REPLACE(Citation, ' ', ''), 200), Citation, LEFT(COALESCE(CitationCaption, ''), 200), COALESCE(CitationUrl, ''), '')
+        ON DUPLICATE KEY UPDATE CitationTitle = VALUES(CitationTitle), CitationCaption = VALUES(CitationCaption),
+            CitationUrl = VALUES(CitationUrl);
+    END IF;
+END //
 
 CREATE OR REPLACE PROCEDURE spInsertEventForALmoDocument(OUT Result INT, IN EventID VARCHAR(255),
     IN ParentEventID VARCHAR(255), IN EventDateTime DATETIME, IN EventByUser VARCHAR(255),
@@ -75,12 +100,7 @@ BEGIN
     DECLARE vTrail TEXT DEFAULT '';
     DECLARE vDepth INT DEFAULT 0;
 
-    IF vCitationID <> '' THEN
-        INSERT INTO LmoCitation (CitationID, CitationTitle, CitationCaption, CitationUrl, ShepSignalUrl)
-        VALUES (vCitationID, Citation, LEFT(COALESCE(CitationCaption, ''), 200), COALESCE(CitationUrl, ''), '')
-        ON DUPLICATE KEY UPDATE CitationTitle = VALUES(CitationTitle), CitationCaption = VALUES(CitationCaption),
-            CitationUrl = VALUES(CitationUrl);
-    END IF;
+    CALL spSaveCitation(Citation, CitationCaption, CitationUrl);
 
     SET vTagID = (SELECT t.EventTagID FROM LmoEventTag t WHERE t.EventTagTitle = EventTag LIMIT 1);
     IF vTagID IS NULL AND COALESCE(EventTag, '') <> '' THEN
@@ -303,6 +323,141 @@ BEGIN
         FROM LmoUser u
         WHERE COALESCE(Filter, '') = '' OR u.UserID LIKE CONCAT('%', Filter, '%')) page
     WHERE page.ID BETWEEN (PageNumber - 1) * PageSize + 1 AND PageNumber * PageSize;
+END //
+
+-- 1 when the user has pinned the same URL for the document already.
+CREATE OR REPLACE PROCEDURE spPinItemForALmoDocument(OUT Result INT, IN PinID VARCHAR(255), IN Title VARCHAR(500),
+    IN URL VARCHAR(2000), IN DeliveryURL VARCHAR(2000), IN EmbedURL VARCHAR(2000), IN Description TEXT,
+    IN PinDateTime DATETIME, IN RawText TEXT, IN Operation VARCHAR(255), IN SearchText TEXT, IN Citation VARCHAR(500),
+    IN CitationCaption VARCHAR(500), IN CitationUrl VARCHAR(1000), IN `Signal` VARCHAR(100), IN PinnedByUser VARCHAR(255),
+    IN PinBelongsToLmoDocument VARCHAR(255), IN PinTrail TEXT, IN PinEvent VARCHAR(255))
+BEGIN
+    IF EXISTS (SELECT 1 FROM LmoPinnedItem p WHERE p.PinBelongsToLmoDocument = PinBelongsToLmoDocument
+            AND p.PinnedByUser = PinnedByUser AND p.URL = URL) THEN
+        SET Result = 1;
+    ELSE
+        CALL spSaveCitation(Citation, CitationCaption, CitationUrl);
+        INSERT INTO LmoPinnedItem (PinID, Title, URL, DeliveryURL, EmbedURL, Description, PinDateTime, RawText, Operation,
+            SearchText, CitationID, SignalID, PinnedByUser, PinBelongsToLmoDocument, PinTrail, PinEvent)
+        VALUES (PinID, Title, URL, COALESCE(DeliveryURL, ''), COALESCE(EmbedURL, ''), Description, PinDateTime, RawText,
+            Operation, SearchText, NULLIF(LEFT(REPLACE(COALESCE(Citation, ''), ' ', ''), 200), ''),
+            COALESCE((SELECT s.SignalID FROM LmoSignal s WHERE s.SignalTitle = `Signal` LIMIT 1), 0),
+            PinnedByUser, PinBelongsToLmoDocument, PinTrail, PinEvent);
+        SET Result = 0;
+    END IF;
+END //
+
+-- The pin goes with its notes and events; 1 when it is not there.
+CREATE OR REPLACE PROCEDURE spUnPinItemForALmoDocument(OUT Result INT, IN PinID VARCHAR(255), IN LmoDocumentID VARCHAR(255),
+    IN LmoUserID VARCHAR(255), IN PinUrl VARCHAR(2000))
+BEGIN
+    IF EXISTS (SELECT 1 FROM LmoPinnedItem p WHERE p.PinID = PinID) THEN
+        DELETE n FROM LmoNote n WHERE n.LmoNoteBelongsToLmoPinnedItem = PinID;
+        DELETE e FROM LmoEvent e WHERE e.EventPin = PinID;
+        DELETE p FROM LmoPinnedItem p WHERE p.PinID = PinID;
+        SET Result = 0;
+    ELSE
+        SET Result = 1;
+    END IF;
+END //
+
+-- The user's pins of the document and their notes go, and the document's pinning events; 1 when
+-- the document is not there.
+CREATE OR REPLACE PROCEDURE spUnPinAllForALmoDocument(OUT Result INT, IN LmoDocumentID VARCHAR(255), IN LmoUserID VARCHAR(255))
+BEGIN
+    IF EXISTS (SELECT 1 FROM LmoDocument d WHERE d.LmoDocumentID = LmoDocumentID) THEN
+        DELETE n FROM LmoNote n INNER JOIN LmoPinnedItem p ON n.LmoNoteBelongsToLmoPinnedItem = p.PinID
+        WHERE p.PinBelongsToLmoDocument = LmoDocumentID AND n.LmoNoteByUser = LmoUserID;
+        DELETE e FROM LmoEvent e WHERE e.EventForDocument = LmoDocumentID AND e.ActionID = 19;
+        DELETE p FROM LmoPinnedItem p WHERE p.PinBelongsToLmoDocument = LmoDocumentID AND p.PinnedByUser = LmoUserID;
+        SET Result = 0;
+    ELSE
+        SET Result = 1;
+    END IF;
+END //
+
+CREATE OR REPLACE PROCEDURE spDeleteAllPinsForUser(OUT Result INT, IN LmoUserID VARCHAR(255))
+BEGIN
+    DELETE n FROM LmoNote n WHERE n.LmoNoteByUser = LmoUserID;
+    DELETE p FROM LmoPinnedItem p WHERE p.PinnedByUser = LmoUserID;
+    SET Result = 0;
+END //
+
+-- The document's pins that the user made or that a shared document holds, newest first, the title
+-- filter as a LIKE pattern; Result counts the user's own pins of the document.
+CREATE OR REPLACE PROCEDURE spGetAllLmoPinnedItemsAndNotesForALmoDocument(OUT Result INT, IN UserId VARCHAR(255),
+    IN LmoDocumentId VARCHAR(255), IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
+BEGIN
+    SELECT COUNT(*) INTO Result FROM LmoPinnedItem p WHERE p.PinnedByUser = UserId AND p.PinBelongsToLmoDocument = LmoDocumentId;
+    SELECT * FROM (
+        SELECT ROW_NUMBER() OVER (ORDER BY r.PinDateTime DESC) AS ID, r.PinID, r.Title, r.URL, r.Description, r.PinDateTime,
+            r.RawText, r.Operation, r.SearchText, r.Citation, r.SignalTitle, r.PinnedByUser, r.PinBelongsToLmoDocument,
+            r.NoteText, r.NoteDateTime, r.PinTrail, r.PinEvent, r.CitationCaption, r.CitationUrl, r.DeliveryURL, r.EmbedURL
+        FROM LmoPinRow r
+        WHERE r.PinBelongsToLmoDocument = LmoDocumentId AND (r.PinnedByUser = UserId OR r.IsShared)
+            AND (COALESCE(Filter, '') = '' OR r.Title LIKE Filter)) page
+    WHERE page.ID BETWEEN (PageNumber - 1) * PageSize + 1 AND PageNumber * PageSize;
+END //
+
+-- The pins that the user made or that a shared document holds, over every document; Result
+-- counts the user's own pins.
+CREATE OR REPLACE PROCEDURE spGetMyLmoPinnedItemsForAllLmoDocuments(OUT Result INT, IN UserId VARCHAR(255),
+    IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
+BEGIN
+    SELECT COUNT(*) INTO Result FROM LmoPinnedItem p WHERE p.PinnedByUser = UserId;
+    SELECT * FROM (
+        SELECT ROW_NUMBER() OVER (ORDER BY r.PinDateTime DESC) AS ID, r.PinID, r.Title, r.URL, r.Description, r.PinDateTime,
+            r.RawText, r.Operation, r.SearchText, r.Citation, r.SignalTitle, r.PinnedByUser, r.PinBelongsToLmoDocument,
+            r.NoteText, r.NoteDateTime
+        FROM LmoPinRow r
+        WHERE (r.PinnedByUser = UserId OR r.IsShared) AND (COALESCE(Filter, '') = '' OR r.Title LIKE Filter)) page
+    WHERE page.ID BETWEEN (PageNumber - 1) * PageSize + 1 AND PageNumber * PageSize;
+END //
+
+CREATE OR REPLACE PROCEDURE spGetPinCountForALmoDocument(OUT Result INT, IN UserId VARCHAR(255), IN LmoDocumentId VARCHAR(255))
+BEGIN
+    SELECT COUNT(DISTINCT r.PinID) INTO Result FROM LmoPinRow r
+    WHERE r.PinBelongsToLmoDocument = LmoDocumentId AND (r.PinnedByUser = UserId OR r.IsShared);
+END //
+
+CREATE OR REPLACE PROCEDURE spGetPinCountForAllLmoDocument(OUT Result INT, IN UserId VARCHAR(255))
+BEGIN
+    SELECT COUNT(*) INTO Result FROM LmoPinnedItem p INNER JOIN LmoUser u ON p.PinnedByUser = u.UserID
+    WHERE p.PinnedByUser = UserId;
+END //
+
+-- The user's note on the pin; Result is 0 when it is there, 1 when not.
+CREATE OR REPLACE PROCEDURE spGetLmoNoteForLmoPinnedItem(OUT Result INT, IN UserId VARCHAR(255), IN PinId VARCHAR(255))
+BEGIN
+    SELECT n.LmoNoteID, n.LmoNoteDateTime, n.LmoNoteBody, n.LmoNoteByUser, n.LmoNoteBelongsToLmoPinnedItem
+    FROM LmoNote n WHERE n.LmoNoteByUser = UserId AND n.LmoNoteBelongsToLmoPinnedItem = PinId;
+    SET Result = IF(FOUND_ROWS() > 0, 0, 1);
+END //
+
+-- The user's note on the pin is made, or updated when it is there.
+CREATE OR REPLACE PROCEDURE spAddLmoNoteForLmoPinnedItem(OUT Result INT, IN LmoNoteID VARCHAR(255), IN LmoNoteDateTime DATETIME,
+    IN LmoNoteBody TEXT, IN LmoNoteByUser VARCHAR(255), IN LmoNoteBelongsToLmoPinnedItem VARCHAR(255))
+BEGIN
+    IF EXISTS (SELECT 1 FROM LmoNote n WHERE n.LmoNoteByUser = LmoNoteByUser
+            AND n.LmoNoteBelongsToLmoPinnedItem = LmoNoteBelongsToLmoPinnedItem) THEN
+        UPDATE LmoNote n SET n.LmoNoteDateTime = LmoNoteDateTime, n.LmoNoteBody = LmoNoteBody
+        WHERE n.LmoNoteByUser = LmoNoteByUser AND n.LmoNoteBelongsToLmoPinnedItem = LmoNoteBelongsToLmoPinnedItem;
+    ELSE
+        INSERT INTO LmoNote (LmoNoteID, LmoNoteDateTime, LmoNoteBody, LmoNoteByUser, LmoNoteBelongsToLmoPinnedItem)
+        VALUES (LmoNoteID, LmoNoteDateTime, LmoNoteBody, LmoNoteByUser, LmoNoteBelongsToLmoPinnedItem);
+    END IF;
+    SET Result = 0;
+END //
+
+-- 1 when the user has no note on the pin.
+CREATE OR REPLACE PROCEDURE spDeleteLmoNoteForLmoPinnedItem(OUT Result INT, IN UserId VARCHAR(255), IN PinId VARCHAR(255))
+BEGIN
+    IF EXISTS (SELECT 1 FROM LmoNote n WHERE n.LmoNoteByUser = UserId AND n.LmoNoteBelongsToLmoPinnedItem = PinId) THEN
+        DELETE n FROM LmoNote n WHERE n.LmoNoteByUser = UserId AND n.LmoNoteBelongsToLmoPinnedItem = PinId;
+        SET Result = 0;
+    ELSE
+        SET Result = 1;
+    END IF;
 END //
 
 DELIMITER ;
