@@ -9,7 +9,7 @@ if [ ! -x /usr/sbin/mariadbd ]; then
     apt-get update
     DEBIAN_FRONTEND=noninteractive apt-get install -y mariadb-server
 fi
-mariadb-admin ping --silent >/dev/null 2>&1 || service mariadb start
+mariadb-admin ping --silent >/dev/null 2>&1 || service mariadb start || service mariadb start
 mariadb -e "CREATE DATABASE IF NOT EXISTS userstorage;
     CREATE USER IF NOT EXISTS 'usa'@'localhost' IDENTIFIED BY 'usa';
     CREATE USER IF NOT EXISTS 'usa'@'127.0.0.1' IDENTIFIED BY 'usa';
