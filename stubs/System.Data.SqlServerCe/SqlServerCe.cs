@@ -135,9 +135,15 @@ namespace System.Data.SqlServerCe
             return reader;
         }
 
-        public int ExecuteNonQuery() { return SqlCeException.Wrap(() => Build().ExecuteNonQuery()); }
+        public int ExecuteNonQuery()
+        {
+            return SqlCeException.Wrap(() => { using (var command = Build()) return command.ExecuteNonQuery(); });
+        }
 
-        public object ExecuteScalar() { return SqlCeException.Wrap(() => Build().ExecuteScalar()); }
+        public object ExecuteScalar()
+        {
+            return SqlCeException.Wrap(() => { using (var command = Build()) return command.ExecuteScalar(); });
+        }
 
         public void Dispose() { }
 
