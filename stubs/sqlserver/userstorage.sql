@@ -223,14 +223,13 @@ CREATE OR REPLACE PROCEDURE spAddLmoDocument(OUT Result INT, IN LmoDocumentID VA
     IN IsShared BOOLEAN, IN ComputerName VARCHAR(255), IN Location VARCHAR(1000), IN LmoDocumentType VARCHAR(100),
     IN TouchPoint DATETIME)
 BEGIN
-    DECLARE vTypeID BIGINT DEFAULT (SELECT t.DocumentTypeID FROM LmoDocumentType t WHERE t.DocumentTypeTitle = LmoDocumentType LIMIT 1);
-    IF vTypeID IS NULL THEN
-        SET Result = -1;
-    ELSEIF EXISTS (SELECT 1 FROM LmoDocument d WHERE d.LmoDocumentID = LmoDocumentID) THEN
+    IF EXISTS (SELECT 1 FROM LmoDocument d WHERE d.LmoDocumentID = LmoDocumentID)
+            OR NOT EXISTS (SELECT 1 FROM LmoDocumentType t WHERE t.DocumentTypeTitle = LmoDocumentType) THEN
         CALL spUpdateLmoDocument(Result, LmoDocumentID, Title, IsShared, ComputerName, Location, LmoDocumentType, TouchPoint);
     ELSE
         INSERT INTO LmoDocument (LmoDocumentID, Title, IsShared, ComputerName, Location, LmoDocumentTypeID, TouchPoint)
-        VALUES (LmoDocumentID, Title, IsShared, ComputerName, Location, vTypeID, TouchPoint);
+        SELECT LmoDocumentID, Title, IsShared, ComputerName, Location, t.DocumentTypeID, TouchPoint
+        FROM LmoDocumentType t WHERE t.DocumentTypeTitle = LmoDocumentType LIMIT 1;
         SET Result = 0;
     END IF;
 END //
@@ -383,35 +382,33 @@ BEGIN
     SET Result = 0;
 END //
 
--- The document's pins that the user made or that a shared document holds, newest first, the title
--- filter as a LIKE pattern; Result counts the user's own pins of the document.
-CREATE OR REPLACE PROCEDURE spGetAllLmoPinnedItemsAndNotesForALmoDocument(OUT Result INT, IN UserId VARCHAR(255),
-    IN LmoDocumentId VARCHAR(255), IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
+-- The pins of the document (of every document when it is NULL) that the user made or that a shared
+-- document holds, newest first, the title filter as a LIKE pattern; Result counts the user's own.
+CREATE OR REPLACE PROCEDURE spPinPage(OUT Result INT, IN UserId VARCHAR(255), IN LmoDocumentId VARCHAR(255),
+    IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
 BEGIN
-    SELECT COUNT(*) INTO Result FROM LmoPinnedItem p WHERE p.PinnedByUser = UserId AND p.PinBelongsToLmoDocument = LmoDocumentId;
+    SELECT COUNT(*) INTO Result FROM LmoPinnedItem p
+    WHERE p.PinnedByUser = UserId AND (LmoDocumentId IS NULL OR p.PinBelongsToLmoDocument = LmoDocumentId);
     SELECT * FROM (
         SELECT ROW_NUMBER() OVER (ORDER BY r.PinDateTime DESC) AS ID, r.PinID, r.Title, r.URL, r.Description, r.PinDateTime,
             r.RawText, r.Operation, r.SearchText, r.Citation, r.SignalTitle, r.PinnedByUser, r.PinBelongsToLmoDocument,
             r.NoteText, r.NoteDateTime, r.PinTrail, r.PinEvent, r.CitationCaption, r.CitationUrl, r.DeliveryURL, r.EmbedURL
         FROM LmoPinRow r
-        WHERE r.PinBelongsToLmoDocument = LmoDocumentId AND (r.PinnedByUser = UserId OR r.IsShared)
+        WHERE (LmoDocumentId IS NULL OR r.PinBelongsToLmoDocument = LmoDocumentId) AND (r.PinnedByUser = UserId OR r.IsShared)
             AND (COALESCE(Filter, '') = '' OR r.Title LIKE Filter)) page
     WHERE page.ID BETWEEN (PageNumber - 1) * PageSize + 1 AND PageNumber * PageSize;
 END //
 
--- The pins that the user made or that a shared document holds, over every document; Result
--- counts the user's own pins.
+CREATE OR REPLACE PROCEDURE spGetAllLmoPinnedItemsAndNotesForALmoDocument(OUT Result INT, IN UserId VARCHAR(255),
+    IN LmoDocumentId VARCHAR(255), IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
+BEGIN
+    CALL spPinPage(Result, UserId, LmoDocumentId, Filter, PageSize, PageNumber);
+END //
+
 CREATE OR REPLACE PROCEDURE spGetMyLmoPinnedItemsForAllLmoDocuments(OUT Result INT, IN UserId VARCHAR(255),
     IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
 BEGIN
-    SELECT COUNT(*) INTO Result FROM LmoPinnedItem p WHERE p.PinnedByUser = UserId;
-    SELECT * FROM (
-        SELECT ROW_NUMBER() OVER (ORDER BY r.PinDateTime DESC) AS ID, r.PinID, r.Title, r.URL, r.Description, r.PinDateTime,
-            r.RawText, r.Operation, r.SearchText, r.Citation, r.SignalTitle, r.PinnedByUser, r.PinBelongsToLmoDocument,
-            r.NoteText, r.NoteDateTime
-        FROM LmoPinRow r
-        WHERE (r.PinnedByUser = UserId OR r.IsShared) AND (COALESCE(Filter, '') = '' OR r.Title LIKE Filter)) page
-    WHERE page.ID BETWEEN (PageNumber - 1) * PageSize + 1 AND PageNumber * PageSize;
+    CALL spPinPage(Result, UserId, NULL, Filter, PageSize, PageNumber);
 END //
 
 CREATE OR REPLACE PROCEDURE spGetPinCountForALmoDocument(OUT Result INT, IN UserId VARCHAR(255), IN LmoDocumentId VARCHAR(255))
