@@ -233,6 +233,7 @@ namespace Telbeno.Lmo.UsaService
 ";
 					using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 					{
+						comm.Transaction = transaction;
 						if (string.IsNullOrEmpty(lmoEvent.EventCitation))
 						{
 							lmoEvent.EventCitation = string.Empty;
@@ -293,6 +294,7 @@ namespace Telbeno.Lmo.UsaService
 ";
 					using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 					{
+						comm.Transaction = transaction;
 						if (string.IsNullOrEmpty(lmoEvent.EventCitation))
 						{
 							lmoEvent.EventCitation = string.Empty;
@@ -355,6 +357,7 @@ namespace Telbeno.Lmo.UsaService
 ";
 					using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 					{
+						comm.Transaction = transaction;
 						if (string.IsNullOrEmpty(lmoEvent.EventTag))
 						{
 							lmoEvent.EventTag = string.Empty;
@@ -417,6 +420,7 @@ namespace Telbeno.Lmo.UsaService
 ";
 				using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 				{
+					comm.Transaction = transaction;
 					comm.Parameters.AddWithValue("@EventID", lmoEvent.EventID);
 					comm.Parameters.AddWithValue("@ParentEventID", lmoEvent.ParentEventID);
 					// The timestamp is stored as local time formatted with the current culture.
@@ -507,6 +511,7 @@ namespace Telbeno.Lmo.UsaService
 ";
 					using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 					{
+						comm.Transaction = transaction;
 						comm.Parameters.AddWithValue("@EventID", lmoEvent.EventID);
 						comm.Parameters.AddWithValue("@EventPin", lmoEvent.EventPin);
 
@@ -657,7 +662,7 @@ namespace Telbeno.Lmo.UsaService
 					SqlCeDataReader reader = comm.ExecuteReader();
 					while (reader.Read())
 					{
-						parentEventAction = reader.GetString(0);
+						parentEventAction = reader.IsDBNull(0) ? string.Empty : reader.GetString(0);
 						if (!string.IsNullOrEmpty(parentEventAction))
 						{
 							parentEventAction = parentEventAction.Trim();

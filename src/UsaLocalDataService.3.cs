@@ -214,9 +214,8 @@ namespace Telbeno.Lmo.UsaService
 					e.EventDateTime DESC
 ";
                 }
-                // The count query does not join LmoUser or any other table, so it can differ from
-                // the main query's row count if an event's user is missing from LmoUser. Such an
-                // event is counted here but dropped by the inner join.
+                // The count query does not join LmoUser or any other table and ignores the filter,
+                // so count is set again from the rows that the main query returns.
                 countQuery = @"
 			SELECT COUNT(*) FROM LmoEvent
 			WHERE EventByUser = @UserId AND EventForDocument = @LmoDocumentId
@@ -231,10 +230,8 @@ namespace Telbeno.Lmo.UsaService
                         SqlCeDataReader rd = cmd2.ExecuteReader();
                         while (rd.Read())
                         {
-                            // The count covers every event this user has for the document and
-                            // ignores the tag filter, so it can be larger than the number of rows
-                            // the filtered query returns. COUNT(*) always yields exactly one row,
-                            // so count is always overwritten here.
+                            // COUNT(*) always yields exactly one row, so count is always
+                            // overwritten here.
                             count = rd.GetInt32(0);
                         }
                     }
@@ -266,6 +263,8 @@ namespace Telbeno.Lmo.UsaService
                             rd.GetString(9), rd.GetString(10), rd.GetString(11), rd.GetString(12), rd.GetString(13), rd.GetString(14),
                             rd.GetString(15), rd.GetInt64(16), rd.GetString(17)});
                         }
+                        // The total for paging is the number of rows listed, filter and joins applied.
+                        count = eventTable.Rows.Count;
                     }
                 }
                 {
@@ -300,11 +299,9 @@ namespace Telbeno.Lmo.UsaService
                                                 LmoEvent lmoEvent = new LmoEvent();
                                                 lmoEvent.EventID = row[1].ToString();
                                                 lmoEvent.ParentEventID = row[2].ToString();
-                                                // The value is round-tripped through a string using
-                                                // the current culture. That drops any sub-second
-                                                // part and depends on the culture formatting and
-                                                // parsing the same way.
-                                                lmoEvent.EventDateTime = DateTime.Parse(row[3].ToString());
+                                                // The column holds the DateTime itself, so no part of
+                                                // it is lost to a text round trip.
+                                                lmoEvent.EventDateTime = (DateTime)row[3];
                                                 lmoEvent.EventUser = row[4].ToString();
                                                 lmoEvent.EventDocument = row[5].ToString();
                                                 lmoEvent.EventAction = row[6].ToString();
@@ -505,7 +502,7 @@ namespace Telbeno.Lmo.UsaService
                         while (rd.Read())
                         {
                             // count is the number of undeleted events for this user and document,
-                            // whatever the filter is.
+                            // whatever the filter is; the rows read below set count again.
                             count = rd.GetInt32(0);
                         }
                     }
@@ -530,6 +527,8 @@ namespace Telbeno.Lmo.UsaService
                             rd.GetString(9), rd.GetString(10), rd.GetString(11), rd.GetString(12), rd.GetString(13), rd.GetString(14),
                             rd.GetString(15), rd.GetInt64(16), rd.GetString(17)});
                         }
+                        // The total for paging is the number of rows listed, filter and joins applied.
+                        count = eventTable.Rows.Count;
                     }
                 }
                 {
@@ -558,7 +557,7 @@ namespace Telbeno.Lmo.UsaService
                                                 LmoEvent lmoEvent = new LmoEvent();
                                                 lmoEvent.EventID = row[1].ToString();
                                                 lmoEvent.ParentEventID = row[2].ToString();
-                                                lmoEvent.EventDateTime = DateTime.Parse(row[3].ToString());
+                                                lmoEvent.EventDateTime = (DateTime)row[3];
                                                 lmoEvent.EventUser = row[4].ToString();
                                                 lmoEvent.EventDocument = row[5].ToString();
                                                 lmoEvent.EventAction = row[6].ToString();

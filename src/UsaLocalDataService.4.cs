@@ -158,7 +158,8 @@ namespace Telbeno.Lmo.UsaService
 ";
 				}
 
-				// COUNT(*) always returns exactly one row, so the loop below sets count once.
+				// COUNT(*) always returns exactly one row, so the loop below sets count once; the rows
+				// read after it set count again.
 				queryCount = @"
 			SELECT COUNT(*) FROM LmoPinnedItem
 			WHERE PinnedByUser = @UserId AND PinBelongsToLmoDocument = @LmoDocumentId
@@ -229,6 +230,8 @@ namespace Telbeno.Lmo.UsaService
 						dr.GetString(20)
 						});
 						}
+						// The total for paging is the number of rows listed, shared pins and filter included.
+						count = dtResult.Rows.Count;
 					}
 				}
 
@@ -427,7 +430,7 @@ namespace Telbeno.Lmo.UsaService
 				}
 
 				// This total counts every pin stored with this user as PinnedByUser, with no
-				// document or filter condition.
+				// document or filter condition; the rows read after it set count again.
 				queryCount = @"
 			SELECT COUNT(*) FROM LmoPinnedItem
 			WHERE PinnedByUser = @UserId
@@ -484,6 +487,8 @@ namespace Telbeno.Lmo.UsaService
 						dr.GetDateTime(13)
 						});
 						}
+						// The total for paging is the number of rows listed, shared pins and filter included.
+						count = dtResult.Rows.Count;
 					}
 				}
 

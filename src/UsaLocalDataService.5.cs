@@ -176,6 +176,7 @@ namespace Telbeno.Lmo.UsaService
 ";
                                     using (SqlCeCommand cmd = new SqlCeCommand(sql, cn))
                                     {
+                                        cmd.Transaction = transaction;
                                         if (string.IsNullOrEmpty(item.PinCitation))
                                         {
                                             item.PinCitation = string.Empty;
@@ -227,6 +228,7 @@ namespace Telbeno.Lmo.UsaService
 ";
                                 using (SqlCeCommand cmd = new SqlCeCommand(sql, cn))
                                 {
+                                    cmd.Transaction = transaction;
                                     if (string.IsNullOrEmpty(item.PinCitation))
                                     {
                                         item.PinCitation = string.Empty;
@@ -308,6 +310,7 @@ namespace Telbeno.Lmo.UsaService
 
                         using (SqlCeCommand cmd = new SqlCeCommand(sql, cn))
                         {
+                            cmd.Transaction = transaction;
                             cmd.Parameters.AddWithValue("@PinID", item.PinID);
                             cmd.Parameters.AddWithValue("@Title", item.Title);
                             cmd.Parameters.AddWithValue("@URL", item.URL.AbsoluteUri);
@@ -586,8 +589,7 @@ namespace Telbeno.Lmo.UsaService
                     cn.Open();
                     SqlCeTransaction transaction = cn.BeginTransaction(IsolationLevel.ReadCommitted);
 
-                    // Notes are limited to pins of this document and to notes written by this
-                    // user.
+                    // Notes are limited to this user's pins of this document, whoever wrote them.
                     sql =
                     @"
 
@@ -596,8 +598,8 @@ namespace Telbeno.Lmo.UsaService
 						(
 							SELECT PinID FROM LmoPinnedItem
 							WHERE PinBelongsToLmoDocument = @LmoDocumentID
+							AND PinnedByUser = @LmoUserID
 						)
-						AND LmoNoteByUser = @LmoUserID
 
 						-- The following TSQL doesnt work on SQL CE
 						--DELETE FROM LmoNote
@@ -624,22 +626,23 @@ namespace Telbeno.Lmo.UsaService
                         }
                     }
 
-                    // Events are matched by document and action only, so pin events of the
-                    // document are removed regardless of which user made them.
+                    // Events are matched by the pin they refer to, as for a single unpin, so only
+                    // the events on this user's pins of the document are removed.
                     sql = 
                     @"
 						DELETE FROM LmoEvent
-						WHERE [EventForDocument] = @LmoDocumentID
-						AND [ActionID] = 19
-						-- (pinning action = 19)
+						WHERE [EventPin] IN
+						(
+							SELECT PinID FROM LmoPinnedItem
+							WHERE PinBelongsToLmoDocument = @LmoDocumentID
+							AND PinnedByUser = @LmoUserID
+						)
 ";
                     using (SqlCeCommand cmd = new SqlCeCommand(sql, cn))
                     {
                         try
                         {
                             cmd.Parameters.AddWithValue("@LmoDocumentID", documentId);
-                            // The @LmoUserID parameter is bound here, but this statement does not
-                            // use it.
                             cmd.Parameters.AddWithValue("@LmoUserID", userId);
                             cmd.Transaction = transaction;
                             cmd.ExecuteNonQuery();

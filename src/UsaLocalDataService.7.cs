@@ -307,9 +307,8 @@ namespace Telbeno.Lmo.UsaService
 						{
                             conn.Open();
 
-							// The total counts every LmoUser row whatever the filter, so with a
-							// filter set it can be larger than the number of rows the filtered
-							// query returns.
+							// The total counts every LmoUser row whatever the filter, until it is
+							// set from the rows that the filtered query returns.
 							using (SqlCeCommand cmd = new SqlCeCommand("SELECT COUNT(*) FROM LmoUser", conn))
 							{
 								SqlCeDataReader reader = cmd.ExecuteReader();
@@ -350,6 +349,7 @@ namespace Telbeno.Lmo.UsaService
 									}
 									);
                                     }
+                                    count = tempTable.Rows.Count;
                                     
                         }
                     }
@@ -448,8 +448,7 @@ namespace Telbeno.Lmo.UsaService
 						{
 							conn.Open();
 							// The total counts every LmoDocument row with no filter and no join,
-							// so it can differ from the number of rows the filtered, joined query
-							// returns.
+							// until it is set from the rows that the filtered, joined query returns.
 							using (SqlCeCommand cmd = new SqlCeCommand("SELECT COUNT(*) FROM LmoDocument", conn))
 							{
 								SqlCeDataReader reader = cmd.ExecuteReader();
@@ -490,6 +489,7 @@ namespace Telbeno.Lmo.UsaService
 											}
 									);                        
                                     }
+                                    count = tempTable.Rows.Count;
                                     
                         }
                     }
@@ -511,9 +511,8 @@ namespace Telbeno.Lmo.UsaService
 							lmoDocument.ComputerName = row[4].ToString();
 							lmoDocument.Location = row[5].ToString();
 							lmoDocument.DocumentType = row[6].ToString();
-							// DateTime.Parse reads the text form in the current culture; that form
-							// comes from the same culture, so the round trip holds there.
-							lmoDocument.TouchPoint = DateTime.Parse(row[7].ToString());
+							// The column holds the DateTime itself, sub-second part included.
+							lmoDocument.TouchPoint = (DateTime)row[7];
 
 
 							lmoDocuments.Add(lmoDocument);

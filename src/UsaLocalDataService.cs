@@ -308,12 +308,17 @@ namespace Telbeno.Lmo.UsaService
             {
                 try
                 {
-                    // Every .sdf file in the storage folder is visited, not only the files listed
-                    // in the mapping XML.
+                    // Every .sdf file in the storage folder, and in the default folder that the
+                    // mapping XML configures, is visited, not only the files listed in the mapping.
                     string[] sdfFiles = Directory.GetFiles(TelbenoUserFolderPath + @"\UserStorageArea\", "*.sdf");
+                    string userDbFolder = GetDefaultAllUserDbPath();
+                    if (userDbFolder != this.defaultAllUserDatabasePath)
+                    {
+                        sdfFiles = sdfFiles.Concat(Directory.GetFiles(userDbFolder, "*.sdf")).ToArray();
+                    }
                     foreach (string sdfFile in sdfFiles)
                     {
-                        if (!sdfFile.Contains("LmoUsaDatabase.sdf") || !sdfFile.Contains("LmoUsaDatabase_none.sdf"))
+                        if (!sdfFile.Contains("LmoUsaDatabase.sdf") && !sdfFile.Contains("LmoUsaDatabase_none.sdf"))
                         {
                             string userConnectionString = "Data Source=" + sdfFile + ";Persist Security Info=False;" + "Max Database Size=4091;";
 

@@ -93,7 +93,7 @@ INSERT INTO LmoActionParameterType VALUES (1, 'Url'), (2, 'Text'), (3, 'Citation
 INSERT INTO LmoAction VALUES (19, 'Pin');
 -- 100 MB.
 INSERT INTO LmoUsaConfig VALUES ('LocalDbSizeLimit', '104857600'), ('LocalDbSizeLimitShowWarning', 'True');
--- The signals in their renumbered form, so that the signal update pass leaves the template alone.
+-- The signals in their renumbered form, the one that the signal update pass brings user databases to.
 INSERT INTO LmoSignal VALUES
     (1, 'NegativeCA'), (2, 'PossibleNegativeCA'), (3, 'NeutralCA'), (4, 'SignalCiteInfoAvailableCA'),
     (5, 'PositiveCA'), (6, 'CiteInfoAvailableLegislationsCA'),

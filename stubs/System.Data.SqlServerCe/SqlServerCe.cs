@@ -37,6 +37,7 @@ namespace System.Data.SqlServerCe
         readonly string path;
         internal SqliteConnection Inner;
         internal SqlCeTransaction Active;
+        SqliteConnection autocommit;
         internal readonly List<SqlCeDataReader> Readers = new List<SqlCeDataReader>();
 
         public SqlCeConnection(string connectionString)
@@ -49,18 +50,29 @@ namespace System.Data.SqlServerCe
         {
             if (!File.Exists(path))
                 throw new SqlCeException("The database file cannot be found. [ Data Source = " + path + " ]");
-            Inner = new SqliteConnection("Data Source=" + path + ";Version=3");
-            SqlCeException.Wrap(() =>
+            Inner = OpenInner();
+        }
+
+        SqliteConnection OpenInner()
+        {
+            var inner = new SqliteConnection("Data Source=" + path + ";Version=3");
+            return SqlCeException.Wrap(() =>
             {
-                Inner.Open();
-                using (var pragma = new SqliteCommand("PRAGMA read_uncommitted = 1", Inner))
-                    return pragma.ExecuteNonQuery();
+                inner.Open();
+                using (var pragma = new SqliteCommand("PRAGMA read_uncommitted = 1", inner))
+                    pragma.ExecuteNonQuery();
+                return inner;
             });
         }
 
+        // A command that names no transaction runs in autocommit mode, each statement in a
+        // transaction of its own, even while one is open on its connection: here on a second
+        // connection to the same file.
+        internal SqliteConnection Autocommit => autocommit ?? (autocommit = OpenInner());
+
         public SqlCeTransaction BeginTransaction(IsolationLevel isolationLevel)
         {
-            Active = new SqlCeTransaction(this, SqlCeException.Wrap(() => Inner.BeginTransaction()));
+            Active = new SqlCeTransaction(this, SqlCeException.Wrap(() => Inner.BeginTransaction(isolationLevel)));
             return Active;
         }
 
@@ -68,8 +80,9 @@ namespace System.Data.SqlServerCe
         {
             Readers.ForEach(r => r.Inner.Dispose());
             Readers.Clear();
+            if (autocommit != null) autocommit.Dispose();
             if (Inner != null) Inner.Dispose();
-            Inner = null;
+            Inner = autocommit = null;
         }
 
         public void Dispose() { Close(); }
@@ -147,13 +160,13 @@ namespace System.Data.SqlServerCe
 
         public void Dispose() { }
 
-        // Builds the SQLite command inside the connection's open transaction, with each value
+        // Builds the SQLite command inside the transaction that the command names, with each value
         // converted to the type of the column that it is written to.
         SqliteCommand Build()
         {
-            var command = new SqliteCommand(commandText, connection.Inner);
-            if (connection.Active != null) command.Transaction = connection.Active.Inner;
-            var targets = TargetColumnTypes();
+            var command = new SqliteCommand(commandText, Transaction == null && connection.Active != null ? connection.Autocommit : connection.Inner);
+            if (Transaction != null) command.Transaction = Transaction.Inner;
+            var targets = TargetColumnTypes(command.Connection);
             foreach (var item in Parameters.Items)
             {
                 string type;
@@ -178,7 +191,7 @@ namespace System.Data.SqlServerCe
 
         // Maps each parameter that an INSERT or UPDATE writes straight into a column to that
         // column's declared type; parameter names match without regard to case.
-        Dictionary<string, string> TargetColumnTypes()
+        Dictionary<string, string> TargetColumnTypes(SqliteConnection inner)
         {
             var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string sql = Comment.Replace(commandText, "");
@@ -206,7 +219,7 @@ namespace System.Data.SqlServerCe
             }
 
             var declared = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            using (var info = new SqliteCommand("PRAGMA table_info([" + table + "])", connection.Inner))
+            using (var info = new SqliteCommand("PRAGMA table_info([" + table + "])", inner))
             using (var reader = info.ExecuteReader())
                 while (reader.Read())
                     declared[reader.GetString(1)] = reader.GetString(2);
@@ -248,6 +261,8 @@ namespace System.Data.SqlServerCe
         public bool Read() { return SqlCeException.Wrap(() => Inner.Read()); }
 
         public string GetString(int ordinal) { return (string)Inner.GetValue(ordinal); }
+
+        public bool IsDBNull(int ordinal) { return Inner.IsDBNull(ordinal); }
 
         public int GetInt32(int ordinal) { return Convert.ToInt32(Inner.GetValue(ordinal)); }
 

@@ -36,6 +36,14 @@ namespace Telbeno.Lmo.UsaService.Tests
             Assert.Equal("search words > Smith and Jones ", pinned.PinTrail);
             Assert.Equal("r4", pinned.PinEvent);
 
+            // An event already recorded fails its insert: the citation and the tag written before it are undone.
+            Assert.Equal(-1, Local.InsertEvents(true, me, "doc", new List<LmoEvent> { Event("r1", "", me, "doc", citation: "Fresh v Case", tag: "fresh") }));
+            Assert.Equal("0|0", Sqlite("LmoUsaDatabase_recorder.sdf", "SELECT (SELECT COUNT(*) FROM LmoCitation WHERE CitationTitle = 'Fresh v Case') || '|' || (SELECT COUNT(*) FROM LmoEventTag WHERE EventTagTitle = 'fresh')"));
+            // A pin whose trail passes a citation event that has no citation row.
+            Local.PinItemForALmoDocument(true, me, Pin("bare-pin", me, "doc", DateTime.Now));
+            Assert.Equal(0, Local.InsertEvents(true, me, "doc", new List<LmoEvent> { Event("bare", "", me, "doc", "Citation"), Event("bare-child", "bare", me, "doc", pin: "bare-pin") }));
+            Assert.Equal("bare-child", Local.GetAllPinnedItemsForALmoDocument(true, me, "doc", 10, 1, ref count, "bare-pin").Single().PinEvent);
+
             Assert.Equal(0, Local.InsertEvents(true, "newcomer", "first-doc", new List<LmoEvent> { Event("n1", "", "newcomer", "first-doc") }));
             Assert.Equal("newcomer", Local.GetAllLmoUser(true, "newcomer", 10, 1, ref count, null).Single().UserID);
             var untitled = Local.GetAllLmoDocument(true, "newcomer", 10, 1, ref count, null).Single();
@@ -71,8 +79,10 @@ namespace Telbeno.Lmo.UsaService.Tests
             Assert.Equal("worth reading", newest.Single(e => e.EventID == "new2").EventNote);
             Assert.StartsWith("old", Local.GetEvents(true, me, "doc", 2, 3, ref count, null).Single().EventID);
 
+            Local.GetEvents(true, me, "doc", 10, 1, ref count, "be%");
+            Assert.Equal(2, count);
             var alpha = Local.GetActiveEvents(true, me, "doc", 10, 1, ref count, "al%");
-            Assert.Equal(5, count);
+            Assert.Equal(3, count);
             Assert.Equal(new[] { "old1", "old2", "old3" }, alpha.Select(e => e.EventID).OrderBy(id => id));
             var cited = alpha.Single(e => e.EventID == "old1");
             Assert.Equal(("Roe", "alpha", "Negative", "18"), (cited.EventCitationCaption, cited.EventTag, cited.EventSignal, cited.EventSignalID));

@@ -29,10 +29,20 @@ namespace Telbeno.Lmo.UsaService.Tests
             Local.GetEvents(true, me, "doc", 10, 1, ref count, null);
             Assert.Equal(0, count);
 
+            // Unpinning all takes this user's pins with every note and event on them, and leaves another user's.
+            const string colleague = "pin-colleague";
             Local.PinItemForALmoDocument(true, me, Pin("p3", me, "doc", now));
+            Local.PinItemForALmoDocument(true, me, Pin("c3", colleague, "doc", now));
+            Local.AddLmoNoteForPinnedItem(true, me, Note("colleague-on-p3", colleague, "p3", "theirs", now));
+            Local.AddLmoNoteForPinnedItem(true, me, Note("mine-on-c3", me, "c3", "mine", now));
+            var view = Event("view", "", me, "doc", pin: "p3");
+            view.EventAction = "View";
+            Local.InsertEvents(true, me, "doc", new List<LmoEvent> { view, Event("c3-event", "", colleague, "doc", pin: "c3") });
             Assert.Equal(0, Local.UnpinAllForALmoDocument(true, me, "doc"));
             Assert.Equal(1, Local.UnpinAllForALmoDocument(true, me, "unknown"));
             Assert.Equal(0, Local.GetPinCountForALmoDocument(true, me, "doc"));
+            Assert.Equal("c3|mine-on-c3|c3-event", Sqlite("LmoUsaDatabase_pinner.sdf",
+                "SELECT (SELECT group_concat(PinID) FROM LmoPinnedItem) || '|' || (SELECT group_concat(LmoNoteID) FROM LmoNote) || '|' || (SELECT group_concat(EventID) FROM LmoEvent)"));
 
             Local.PinItemForALmoDocument(true, me, Pin("p4", me, "doc", now));
             Assert.Equal(0, Local.DeleteAllPinsForUser(true, me));
@@ -61,19 +71,21 @@ namespace Telbeno.Lmo.UsaService.Tests
 
             int count = 0;
             var shared = Local.GetAllPinnedItemsForALmoDocument(true, me, "shared", 10, 1, ref count, null);
-            Assert.Equal(1, count);
+            Assert.Equal(2, count);
             Assert.Equal(new[] { "v3", "v2" }, shared.Select(p => p.PinID));
             Assert.Equal(new Uri("http://example.com/v2"), shared[1].URL);
             Assert.Equal((250, noted), (shared[1].PinNotePreview.Length, shared[1].PinNoteDateTime));
             Assert.Equal("v2", Local.GetAllPinnedItemsForALmoDocument(true, me, "shared", 1, 2, ref count, null).Single().PinID);
             Assert.Equal("v3", Local.GetAllPinnedItemsForALmoDocument(true, me, "shared", 10, 1, ref count, "gam%").Single().PinID);
+            Assert.Equal(1, count);
 
             var mine = Local.GetMyPinnedItemsForAllLmoDocuments(true, me, 10, 1, ref count, null);
-            Assert.Equal(2, count);
+            Assert.Equal(3, count);
             Assert.Equal(new[] { "v3", "v2", "v1" }, mine.Select(p => p.PinID));
             Assert.Equal(noted, mine[1].PinNoteDateTime);
             Assert.Equal("v1", Local.GetMyPinnedItemsForAllLmoDocuments(true, me, 2, 2, ref count, null).Single().PinID);
             Assert.Equal("v1", Local.GetMyPinnedItemsForAllLmoDocuments(true, me, 10, 1, ref count, "%lph%").Single().PinID);
+            Assert.Equal(1, count);
 
             Assert.Equal(2, Local.GetPinCountForALmoDocument(true, me, "shared"));
             Assert.Equal(2, Local.GetPinCountForAllLmoDocuments(true, me));

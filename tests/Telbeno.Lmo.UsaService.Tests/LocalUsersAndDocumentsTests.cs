@@ -25,6 +25,7 @@ namespace Telbeno.Lmo.UsaService.Tests
             Assert.Equal(2, count);
             Assert.Equal("Cid", page.Single().UserName);
             Assert.Equal(new[] { "u2" }, local.GetAllLmoUser(true, me, 10, 1, ref count, "2").Select(u => u.UserID));
+            Assert.Equal(1, count);
 
             Assert.Equal(0, local.DeleteLmoUser(true, me, new LmoUser { UserID = "u1" }));
             Assert.Equal(1, local.DeleteLmoUser(true, me, new LmoUser { UserID = "u1" }));
@@ -60,6 +61,7 @@ namespace Telbeno.Lmo.UsaService.Tests
             Assert.Equal(touched, all[1].TouchPoint);
             Assert.True(all[0].TouchPoint > touched);
             Assert.Equal("email", local.GetAllLmoDocument(true, me, 10, 1, ref count, "answ").Single().DocumentType);
+            Assert.Equal(1, count);
 
             Assert.Equal(0, local.DeleteLmoDocumentOrEmail(true, me, doc));
             Assert.Equal(1, local.DeleteLmoDocumentOrEmail(true, me, doc));
