@@ -538,7 +538,10 @@ namespace Telbeno.Lmo.UsaService
                 pitem.PinUser = row[11].ToString().Trim();
                 pitem.PinDocument = row[12].ToString().Trim();
                 pitem.PinNotePreview = row[13].ToString().Trim();
-                pitem.PinNoteDateTime = DateTime.Parse(row[14].ToString().Trim());
+                if (!string.IsNullOrEmpty(row[14].ToString()))
+                {
+                    pitem.PinNoteDateTime = DateTime.Parse(row[14].ToString().Trim());
+                }
                 pitem.PinTrail = row[15].ToString().Trim();
                 pitem.PinEvent = row[16].ToString().Trim();
                 pitem.PinCitationCaption = row[17].ToString().Trim();
@@ -588,7 +591,10 @@ namespace Telbeno.Lmo.UsaService
 
                 pitem.PinID = row[1].ToString().Trim();
                 pitem.Title = row[2].ToString().Trim();
-                pitem.URL = new System.Uri(row[3].ToString().Trim());
+                if (!string.IsNullOrEmpty(row[3].ToString()))
+                {
+                    pitem.URL = new System.Uri(row[3].ToString().Trim());
+                }
                 pitem.Description = row[4].ToString().Trim();
                 pitem.PinDateTime = DateTime.Parse(row[5].ToString().Trim());
 
@@ -712,7 +718,10 @@ namespace Telbeno.Lmo.UsaService
                 db.AddInParameter(cmd, "PinID", DbType.String, item.PinID);
                 db.AddInParameter(cmd, "LmoDocumentID", DbType.String, item.PinDocument);
                 db.AddInParameter(cmd, "LmoUserID", DbType.String, item.PinUser);
-                db.AddInParameter(cmd, "PinUrl", DbType.String, item.URL.AbsoluteUri);
+                if (item.URL != null)
+                    db.AddInParameter(cmd, "PinUrl", DbType.String, item.URL.AbsoluteUri);
+                else
+                    db.AddInParameter(cmd, "PinUrl", DbType.String, string.Empty);
 
                 try
                 {
