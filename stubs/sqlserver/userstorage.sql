@@ -155,12 +155,13 @@ BEGIN
 END //
 
 -- A page of the user's events for a document, newest first, the tag filter as a LIKE pattern;
--- Result is the count of the user's events for the document.
+-- Result is the count of the rows listed, filter applied.
 CREATE OR REPLACE PROCEDURE spEventPage(OUT Result INT, IN UserId VARCHAR(255), IN LmoDocumentId VARCHAR(255),
     IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT, IN ActiveOnly BOOLEAN)
 BEGIN
-    SELECT COUNT(*) INTO Result FROM LmoEvent e
-    WHERE e.EventByUser = UserId AND e.EventForDocument = LmoDocumentId AND (NOT ActiveOnly OR e.IsDeleted = FALSE);
+    SELECT COUNT(*) INTO Result FROM LmoEventRow r
+    WHERE r.EventByUser = UserId AND r.EventForDocument = LmoDocumentId AND (NOT ActiveOnly OR r.IsDeleted = FALSE)
+        AND (COALESCE(Filter, '') = '' OR r.Tag LIKE Filter);
     SELECT * FROM (
         SELECT ROW_NUMBER() OVER (ORDER BY r.EventDateTime DESC) AS ID, r.EventID, r.ParentEventID, r.EventDateTime,
             r.UserName, r.EventForDocument, r.ActionTitle, r.ActionParameter, r.TypeTitle, r.CitationTitle,
@@ -266,10 +267,11 @@ BEGIN
     END IF;
 END //
 
--- Documents by title, the filter matching anywhere in the title; Result counts every document.
+-- Documents by title, the filter matching anywhere in the title; Result counts the documents listed.
 CREATE OR REPLACE PROCEDURE spGetAllLmoDocument(OUT Result INT, IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
 BEGIN
-    SELECT COUNT(*) INTO Result FROM LmoDocument d;
+    SELECT COUNT(*) INTO Result FROM LmoDocument d INNER JOIN LmoDocumentType t ON d.LmoDocumentTypeID = t.DocumentTypeID
+    WHERE COALESCE(Filter, '') = '' OR d.Title LIKE CONCAT('%', Filter, '%');
     SELECT * FROM (
         SELECT ROW_NUMBER() OVER (ORDER BY d.Title) AS ID, d.LmoDocumentID, d.Title, d.IsShared, d.ComputerName,
             d.Location, t.DocumentTypeTitle, d.TouchPoint
@@ -313,10 +315,10 @@ BEGIN
     END IF;
 END //
 
--- Users by name, the filter matching anywhere in the id; Result counts every user.
+-- Users by name, the filter matching anywhere in the id; Result counts the users listed.
 CREATE OR REPLACE PROCEDURE spGetAllLmoUser(OUT Result INT, IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
 BEGIN
-    SELECT COUNT(*) INTO Result FROM LmoUser u;
+    SELECT COUNT(*) INTO Result FROM LmoUser u WHERE COALESCE(Filter, '') = '' OR u.UserID LIKE CONCAT('%', Filter, '%');
     SELECT * FROM (
         SELECT ROW_NUMBER() OVER (ORDER BY u.UserName) AS ID, u.UserID, u.UserName
         FROM LmoUser u
@@ -360,14 +362,15 @@ BEGIN
     END IF;
 END //
 
--- The user's pins of the document and their notes go, and the document's pinning events; 1 when
--- the document is not there.
+-- The user's pins of the document go with every note and event on them; 1 when the document is
+-- not there.
 CREATE OR REPLACE PROCEDURE spUnPinAllForALmoDocument(OUT Result INT, IN LmoDocumentID VARCHAR(255), IN LmoUserID VARCHAR(255))
 BEGIN
     IF EXISTS (SELECT 1 FROM LmoDocument d WHERE d.LmoDocumentID = LmoDocumentID) THEN
         DELETE n FROM LmoNote n INNER JOIN LmoPinnedItem p ON n.LmoNoteBelongsToLmoPinnedItem = p.PinID
-        WHERE p.PinBelongsToLmoDocument = LmoDocumentID AND n.LmoNoteByUser = LmoUserID;
-        DELETE e FROM LmoEvent e WHERE e.EventForDocument = LmoDocumentID AND e.ActionID = 19;
+        WHERE p.PinBelongsToLmoDocument = LmoDocumentID AND p.PinnedByUser = LmoUserID;
+        DELETE e FROM LmoEvent e INNER JOIN LmoPinnedItem p ON e.EventPin = p.PinID
+        WHERE p.PinBelongsToLmoDocument = LmoDocumentID AND p.PinnedByUser = LmoUserID;
         DELETE p FROM LmoPinnedItem p WHERE p.PinBelongsToLmoDocument = LmoDocumentID AND p.PinnedByUser = LmoUserID;
         SET Result = 0;
     ELSE
@@ -383,12 +386,13 @@ BEGIN
 END //
 
 -- The pins of the document (of every document when it is NULL) that the user made or that a shared
--- document holds, newest first, the title filter as a LIKE pattern; Result counts the user's own.
+-- document holds, newest first, the title filter as a LIKE pattern; Result counts the rows listed.
 CREATE OR REPLACE PROCEDURE spPinPage(OUT Result INT, IN UserId VARCHAR(255), IN LmoDocumentId VARCHAR(255),
     IN Filter VARCHAR(255), IN PageSize INT, IN PageNumber INT)
 BEGIN
-    SELECT COUNT(*) INTO Result FROM LmoPinnedItem p
-    WHERE p.PinnedByUser = UserId AND (LmoDocumentId IS NULL OR p.PinBelongsToLmoDocument = LmoDocumentId);
+    SELECT COUNT(*) INTO Result FROM LmoPinRow r
+    WHERE (LmoDocumentId IS NULL OR r.PinBelongsToLmoDocument = LmoDocumentId) AND (r.PinnedByUser = UserId OR r.IsShared)
+        AND (COALESCE(Filter, '') = '' OR r.Title LIKE Filter);
     SELECT * FROM (
         SELECT ROW_NUMBER() OVER (ORDER BY r.PinDateTime DESC) AS ID, r.PinID, r.Title, r.URL, r.Description, r.PinDateTime,
             r.RawText, r.Operation, r.SearchText, r.Citation, r.SignalTitle, r.PinnedByUser, r.PinBelongsToLmoDocument,

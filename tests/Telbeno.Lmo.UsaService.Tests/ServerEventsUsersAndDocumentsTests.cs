@@ -57,6 +57,7 @@ namespace Telbeno.Lmo.UsaService.Tests
             Assert.Equal("s2-1-" + Run, Server.GetEvents(true, me, doc, 2, 3, ref count, null).Single().EventID);
             var even = Server.GetEvents(true, me, doc, 10, 1, ref count, "even%");
             Assert.Equal(new[] { "s2-4-" + Run, "s2-2-" + Run }, even.Select(e => e.EventID));
+            Assert.Equal(2, count);
             Assert.Equal(("Negative", "18"), (even[0].EventSignal, even[0].EventSignalID));
 
             Server.DeleteEvent(true, me, "s2-5-" + Run);
@@ -126,7 +127,7 @@ namespace Telbeno.Lmo.UsaService.Tests
             int count = 0;
             var users = Server.GetAllLmoUser(true, first, 10, 1, ref count, Run);
             Assert.Equal(new[] { ("s5-b-" + Run, "Ada " + Run), (first, "Ann " + Run) }, users.Select(u => (u.UserID, u.UserName)));
-            Assert.True(count >= 2);
+            Assert.Equal(2, count);
             Assert.Equal(first, Server.GetAllLmoUser(true, first, 1, 2, ref count, Run).Single().UserID);
 
             Assert.Equal(0, Server.DeleteLmoUser(true, first, new LmoUser { UserID = second }));
@@ -154,7 +155,7 @@ namespace Telbeno.Lmo.UsaService.Tests
             Assert.Equal(new[] { ("Answer " + Run, true, "email"), ("Brief v2 " + Run, false, "document") }, documents.Select(d => (d.Title, d.IsShared, d.DocumentType)));
             Assert.Equal(touched, documents[0].TouchPoint);
             Assert.True(documents[1].TouchPoint > touched);
-            Assert.True(count >= 2);
+            Assert.Equal(2, count);
 
             Assert.Equal(0, Server.DeleteLmoDocumentOrEmail(true, me, document));
             Assert.Equal(1, Server.DeleteLmoDocumentOrEmail(true, me, document));

@@ -68,14 +68,14 @@ namespace Telbeno.Lmo.UsaService.Tests
 
             int count = 0;
             var onShared = Server.GetAllPinnedItemsForALmoDocument(true, me, shared, 10, 1, ref count, null).OrderBy(p => p.Title).ToList();
-            Assert.Equal(1, count);
+            Assert.Equal(2, count);
             Assert.Equal(new[] { "Beta", "Gamma" }, onShared.Select(p => p.Title));
             Assert.Equal((250, noted, new Uri("http://example.com/s8-2-" + Run)), (onShared[0].PinNotePreview.Length, onShared[0].PinNoteDateTime, onShared[0].URL));
             Assert.Single(Server.GetAllPinnedItemsForALmoDocument(true, me, shared, 1, 2, ref count, null));
             Assert.Equal("Gamma", Server.GetAllPinnedItemsForALmoDocument(true, me, shared, 10, 1, ref count, "gam%").Single().Title);
 
             var mine = Server.GetMyPinnedItemsForAllLmoDocuments(true, me, 100, 1, ref count, "%a");
-            Assert.Equal(2, count);
+            Assert.Equal(mine.Count, count);
             Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, mine.Where(p => p.PinID.EndsWith(Run)).Select(p => p.Title).OrderBy(t => t));
             Assert.Equal("Alpha", Server.GetMyPinnedItemsForAllLmoDocuments(true, me, 10, 1, ref count, "Alpha").Single(p => p.PinID.EndsWith(Run)).Title);
 
