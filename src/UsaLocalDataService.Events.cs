@@ -220,14 +220,14 @@ namespace Telbeno.Lmo.UsaService
 			SELECT COUNT(*) FROM LmoEvent
 			WHERE EventByUser = @UserId AND EventForDocument = @LmoDocumentId
 ";
-                using (SqlCeConnection conn1 = new SqlCeConnection(this.connectionString))
+                using (SqlCeConnection countConn = new SqlCeConnection(this.connectionString))
                 {
-                    conn1.Open();
-                    using (SqlCeCommand cmd2 = new SqlCeCommand(countQuery, conn1))
+                    countConn.Open();
+                    using (SqlCeCommand countCmd = new SqlCeCommand(countQuery, countConn))
                     {
-                        cmd2.Parameters.AddWithValue("@UserId", userId);
-                        cmd2.Parameters.AddWithValue("@LmoDocumentId", documentId);
-                        SqlCeDataReader rd = cmd2.ExecuteReader();
+                        countCmd.Parameters.AddWithValue("@UserId", userId);
+                        countCmd.Parameters.AddWithValue("@LmoDocumentId", documentId);
+                        SqlCeDataReader rd = countCmd.ExecuteReader();
                         while (rd.Read())
                         {
                             // COUNT(*) always yields exactly one row, so count is always
@@ -267,65 +267,47 @@ namespace Telbeno.Lmo.UsaService
                         count = eventTable.Rows.Count;
                     }
                 }
+                string filterString;
+                string sortString;
+
+                // Page bounds are 1-based and inclusive. For example, pageNum 3 with pageSize 10
+                // gives IDs 21 to 30. A pageNum of 0 or less, or a pageSize of 0 or less, gives an
+                // empty or inverted range and returns no events. A page past the end also returns
+                // nothing.
+                int minimum = ((pageNum - 1) * pageSize) + 1;
+                int maximum = (((pageNum - 1) * pageSize) + pageSize);
+                filterString = "ID >= " + minimum + " AND ID <= " + maximum;
+                sortString = "";
+                // Every row was added with Rows.Add and never accepted, so all of them are in the
+                // Added state and this filter excludes none of them. If AcceptChanges were called
+                // first, this would return nothing. With an empty sort string, Select keeps the
+                // table's insertion order, which is newest first.
+                DataRow[] foundRows = eventTable.Select(filterString, sortString, DataViewRowState.Added);
+                foreach (DataRow row in foundRows)
                 {
-                    {
-                        {
-                            string filterString;
-                            string sortString;
+                    LmoEvent lmoEvent = new LmoEvent();
+                    lmoEvent.EventID = row[1].ToString();
+                    lmoEvent.ParentEventID = row[2].ToString();
+                    // The column holds the DateTime itself, so no part of it is lost to a text
+                    // round trip.
+                    lmoEvent.EventDateTime = (DateTime)row[3];
+                    lmoEvent.EventUser = row[4].ToString();
+                    lmoEvent.EventDocument = row[5].ToString();
+                    lmoEvent.EventAction = row[6].ToString();
+                    lmoEvent.EventActionParameter = row[7].ToString();
+                    lmoEvent.EventActionParameterType = row[8].ToString();
+                    lmoEvent.EventCitation = row[9].ToString();
+                    lmoEvent.EventCitationCaption = row[10].ToString();
+                    lmoEvent.EventCitationUrl = row[11].ToString();
+                    lmoEvent.EventSignal = row[12].ToString();
+                    lmoEvent.EventTag = row[13].ToString();
+                    lmoEvent.EventText = row[14].ToString();
+                    lmoEvent.EventPin = row[15].ToString();
+                    lmoEvent.EventNote = row[16].ToString();
+                    lmoEvent.EventSignalID = row[17].ToString();
+                    lmoEvent.EventShepSignalUrl = row[18].ToString();
 
-                            // Page bounds are 1-based and inclusive. For example, pageNum 3 with
-                            // pageSize 10 gives IDs 21 to 30. A pageNum of 0 or less, or a
-                            // pageSize of 0 or less, gives an empty or inverted range and returns
-                            // no events. A page past the end also returns nothing.
-                            int minimum = ((pageNum - 1) * pageSize) + 1;
-                            {
-                                int maximum = (((pageNum - 1) * pageSize) + pageSize);
-                                {
-                                    filterString = "ID >= " + minimum + " AND ID <= " + maximum + "";
-                                    {
-                                        sortString = "";
-                                        {
-                                            // Every row was added with Rows.Add and never
-                                            // accepted, so all of them are in the Added state and
-                                            // this filter excludes none of them. If AcceptChanges
-                                            // were called first, this would return nothing. With
-                                            // an empty sort string, Select keeps the table's
-                                            // insertion order, which is newest first.
-                                            DataRow[] foundRows = eventTable.Select(filterString,
-                                                                                sortString,
-                                                                                DataViewRowState.Added);
-                                            foreach (DataRow row in foundRows)
-                                            {
-                                                LmoEvent lmoEvent = new LmoEvent();
-                                                lmoEvent.EventID = row[1].ToString();
-                                                lmoEvent.ParentEventID = row[2].ToString();
-                                                // The column holds the DateTime itself, so no part of
-                                                // it is lost to a text round trip.
-                                                lmoEvent.EventDateTime = (DateTime)row[3];
-                                                lmoEvent.EventUser = row[4].ToString();
-                                                lmoEvent.EventDocument = row[5].ToString();
-                                                lmoEvent.EventAction = row[6].ToString();
-                                                lmoEvent.EventActionParameter = row[7].ToString();
-                                                lmoEvent.EventActionParameterType = row[8].ToString();
-                                                lmoEvent.EventCitation = row[9].ToString();
-                                                lmoEvent.EventCitationCaption = row[10].ToString();
-                                                lmoEvent.EventCitationUrl = row[11].ToString();
-                                                lmoEvent.EventSignal = row[12].ToString();
-                                                lmoEvent.EventTag = row[13].ToString();
-                                                lmoEvent.EventText = row[14].ToString();
-                                                lmoEvent.EventPin = row[15].ToString();
-                                                lmoEvent.EventNote = row[16].ToString();
-                                                lmoEvent.EventSignalID = row[17].ToString();
-                                                lmoEvent.EventShepSignalUrl = row[18].ToString();
-
-                                                lmoEvents.Add(lmoEvent);
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                    }
+                    lmoEvents.Add(lmoEvent);
                 }
             }
             finally
@@ -491,14 +473,14 @@ namespace Telbeno.Lmo.UsaService
 			SELECT COUNT(*) FROM LmoEvent
 			WHERE EventByUser = @UserId AND EventForDocument = @LmoDocumentId AND IsDeleted = 0
 ";
-                using (SqlCeConnection conn1 = new SqlCeConnection(this.connectionString))
+                using (SqlCeConnection countConn = new SqlCeConnection(this.connectionString))
                 {
-                    conn1.Open();
-                    using (SqlCeCommand cmd2 = new SqlCeCommand(countQuery, conn1))
+                    countConn.Open();
+                    using (SqlCeCommand countCmd = new SqlCeCommand(countQuery, countConn))
                     {
-                        cmd2.Parameters.AddWithValue("@UserId", userId);
-                        cmd2.Parameters.AddWithValue("@LmoDocumentId", documentId);
-                        SqlCeDataReader rd = cmd2.ExecuteReader();
+                        countCmd.Parameters.AddWithValue("@UserId", userId);
+                        countCmd.Parameters.AddWithValue("@LmoDocumentId", documentId);
+                        SqlCeDataReader rd = countCmd.ExecuteReader();
                         while (rd.Read())
                         {
                             // count is the number of undeleted events for this user and document,
@@ -531,57 +513,40 @@ namespace Telbeno.Lmo.UsaService
                         count = eventTable.Rows.Count;
                     }
                 }
+                string filterString;
+                string sortString;
+
+                // This uses the same inclusive 1-based window as GetEvents. For example, pageNum 1
+                // with pageSize 25 gives IDs 1 to 25.
+                int minimum = ((pageNum - 1) * pageSize) + 1;
+                int maximum = (((pageNum - 1) * pageSize) + pageSize);
+                filterString = "ID >= " + minimum + " AND ID <= " + maximum;
+                sortString = "";
+                // All rows are still in the Added state, so only the ID range limits the result.
+                DataRow[] foundRows = eventTable.Select(filterString, sortString, DataViewRowState.Added);
+                foreach (DataRow row in foundRows)
                 {
-                    {
-                        {
-                            string filterString;
-                            string sortString;
+                    LmoEvent lmoEvent = new LmoEvent();
+                    lmoEvent.EventID = row[1].ToString();
+                    lmoEvent.ParentEventID = row[2].ToString();
+                    lmoEvent.EventDateTime = (DateTime)row[3];
+                    lmoEvent.EventUser = row[4].ToString();
+                    lmoEvent.EventDocument = row[5].ToString();
+                    lmoEvent.EventAction = row[6].ToString();
+                    lmoEvent.EventActionParameter = row[7].ToString();
+                    lmoEvent.EventActionParameterType = row[8].ToString();
+                    lmoEvent.EventCitation = row[9].ToString();
+                    lmoEvent.EventCitationCaption = row[10].ToString();
+                    lmoEvent.EventCitationUrl = row[11].ToString();
+                    lmoEvent.EventSignal = row[12].ToString();
+                    lmoEvent.EventTag = row[13].ToString();
+                    lmoEvent.EventText = row[14].ToString();
+                    lmoEvent.EventPin = row[15].ToString();
+                    lmoEvent.EventNote = row[16].ToString();
+                    lmoEvent.EventSignalID = row[17].ToString();
+                    lmoEvent.EventShepSignalUrl = row[18].ToString();
 
-                            // This uses the same inclusive 1-based window as GetEvents. For
-                            // example, pageNum 1 with pageSize 25 gives IDs 1 to 25.
-                            int minimum = ((pageNum - 1) * pageSize) + 1;
-                            {
-                                int maximum = (((pageNum - 1) * pageSize) + pageSize);
-                                {
-                                    filterString = "ID >= " + minimum + " AND ID <= " + maximum + "";
-                                    {
-                                        sortString = "";
-                                        {
-                                            // All rows are still in the Added state, so only the
-                                            // ID range limits the result.
-                                            DataRow[] foundRows = eventTable.Select(filterString,
-                                                                                sortString,
-                                                                                DataViewRowState.Added);
-                                            foreach (DataRow row in foundRows)
-                                            {
-                                                LmoEvent lmoEvent = new LmoEvent();
-                                                lmoEvent.EventID = row[1].ToString();
-                                                lmoEvent.ParentEventID = row[2].ToString();
-                                                lmoEvent.EventDateTime = (DateTime)row[3];
-                                                lmoEvent.EventUser = row[4].ToString();
-                                                lmoEvent.EventDocument = row[5].ToString();
-                                                lmoEvent.EventAction = row[6].ToString();
-                                                lmoEvent.EventActionParameter = row[7].ToString();
-                                                lmoEvent.EventActionParameterType = row[8].ToString();
-                                                lmoEvent.EventCitation = row[9].ToString();
-                                                lmoEvent.EventCitationCaption = row[10].ToString();
-                                                lmoEvent.EventCitationUrl = row[11].ToString();
-                                                lmoEvent.EventSignal = row[12].ToString();
-                                                lmoEvent.EventTag = row[13].ToString();
-                                                lmoEvent.EventText = row[14].ToString();
-                                                lmoEvent.EventPin = row[15].ToString();
-                                                lmoEvent.EventNote = row[16].ToString();
-                                                lmoEvent.EventSignalID = row[17].ToString();
-                                                lmoEvent.EventShepSignalUrl = row[18].ToString();
-
-                                                lmoEvents.Add(lmoEvent);
-                                            }
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                    }
+                    lmoEvents.Add(lmoEvent);
                 }
             }
             finally
