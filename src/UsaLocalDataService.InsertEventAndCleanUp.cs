@@ -442,15 +442,14 @@ namespace Telbeno.Lmo.UsaService
 
 					if (!string.IsNullOrEmpty(lmoEvent.EventCitation))
 					{
-						var strCitation = string.Empty;
 						// Citation ids are the title with all spaces removed, cut to 200
 						// characters, so "Smith v Jones" becomes "SmithvJones". This must produce
 						// the same value as SUBSTRING(REPLACE(@Citation, ' ', ''),1,200) in the
 						// citation insert and update, or the event will point at no citation row.
-						strCitation = lmoEvent.EventCitation.Replace(" ", "");
-						strCitation = strCitation.Substring(0, (strCitation.Length < 200) ? strCitation.Length : 200);
+						string citationId = lmoEvent.EventCitation.Replace(" ", "");
+						citationId = citationId.Substring(0, (citationId.Length < 200) ? citationId.Length : 200);
 
-						comm.Parameters.AddWithValue("@citationId", strCitation);
+						comm.Parameters.AddWithValue("@citationId", citationId);
 					}
 					else
 					{
@@ -515,7 +514,6 @@ namespace Telbeno.Lmo.UsaService
 						comm.Parameters.AddWithValue("@EventID", lmoEvent.EventID);
 						comm.Parameters.AddWithValue("@EventPin", lmoEvent.EventPin);
 
-						string currentTrail = string.Empty;
 						// Depth and the seen-title set are instance state shared with
 						// GetParentEventActionTrail. They must be reset before each walk, or the
 						// limit and the duplicate check carry over from an earlier event.
@@ -523,7 +521,7 @@ namespace Telbeno.Lmo.UsaService
 						this.pinnedFromTrail.Clear();
 						// The recursion returns ancestors oldest first, each followed by " >", for
 						// example "B > A >" when B is the grandparent and A the parent.
-						currentTrail = GetParentEventActionTrail(lmoEvent.EventID, string.Empty);
+						string currentTrail = GetParentEventActionTrail(lmoEvent.EventID, string.Empty);
 						if (currentTrail.Contains(">"))
 						{
 							// Drops everything up to the first ">", which removes the oldest
@@ -720,7 +718,7 @@ namespace Telbeno.Lmo.UsaService
 		/// <summary>Method to get free disk space</summary>
 		/// <param name="driveName">Drive name in form of "c:\"</param>
 		/// <returns>Exact disk space left in that drive</returns>
-		internal long _GetFreeDiskSpace(string driveName)
+		internal long GetFreeDiskSpace(string driveName)
 		{
 			// Returns -1 when the given root path does not exist as a directory.
 			if (!Directory.Exists(driveName))
@@ -730,15 +728,15 @@ namespace Telbeno.Lmo.UsaService
 
 			long freeBytesAvailable, totalNumberOfBytes, totalNumberOfFreeBytes;
 
-			GetDiskFreeSpaceEx(driveName, out totalNumberOfFreeBytes, out totalNumberOfBytes, out freeBytesAvailable);
-			return totalNumberOfFreeBytes;
+			GetDiskFreeSpaceEx(driveName, out freeBytesAvailable, out totalNumberOfBytes, out totalNumberOfFreeBytes);
+			return freeBytesAvailable;
 		}
 
 		/// <summary>Method to clean up localdb</summary>
 		/// <returns>0 for complete execution, -1 on failure</returns>
 		int CleanUpLocalDbDeletingPinsAndEvents()
 		{
-			string sqlCommandGetDocs;
+			string sqlCommand;
 			int result = -1;
 
 			List<string> docList = new List<string>();
@@ -748,7 +746,7 @@ namespace Telbeno.Lmo.UsaService
 
 			#region == Take docids in bucket which needs to clean up ==
 
-			sqlCommandGetDocs = @"
+			sqlCommand = @"
 			SELECT d.LmoDocumentID
 				FROM LmoPinnedItem p
 					INNER JOIN LmoDocument d
@@ -763,7 +761,7 @@ namespace Telbeno.Lmo.UsaService
 			{
 				conn.Open();
 
-				using (SqlCeCommand comm = new SqlCeCommand(sqlCommandGetDocs, conn))
+				using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 				{
 					reader = comm.ExecuteReader();
 
@@ -794,7 +792,7 @@ namespace Telbeno.Lmo.UsaService
 
 			// Documents from pins come first, then documents from events, both oldest TouchPoint
 			// first. docList keeps each id once across both passes.
-			sqlCommandGetDocs = @"
+			sqlCommand = @"
 			SELECT d.LmoDocumentID
 				FROM LmoEvent e
 					INNER JOIN LmoDocument d
@@ -806,7 +804,7 @@ namespace Telbeno.Lmo.UsaService
 			{
 				conn.Open();
 
-				using (SqlCeCommand comm = new SqlCeCommand(sqlCommandGetDocs, conn))
+				using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 				{
 					reader = comm.ExecuteReader();
 
@@ -842,7 +840,7 @@ namespace Telbeno.Lmo.UsaService
 				#region == DELETE notes from LmoNote ==
 				// Notes are deleted first because they are selected through their pins. Deleting
 				// pins earlier would leave those notes unreachable by this query.
-				sqlCommandGetDocs = @"
+				sqlCommand = @"
 						DELETE FROM LmoNote
 						WHERE [LmoNoteBelongsToLmoPinnedItem] IN
 						(
@@ -866,9 +864,9 @@ namespace Telbeno.Lmo.UsaService
 					csvDocIds = textBuilder.ToString().Substring(0, textBuilder.ToString().Length - 1);
 				}
 
-				sqlCommandGetDocs = sqlCommandGetDocs.Replace("@csvDocIds", csvDocIds);
+				sqlCommand = sqlCommand.Replace("@csvDocIds", csvDocIds);
 
-				using (SqlCeCommand comm = new SqlCeCommand(sqlCommandGetDocs, conn))
+				using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 				{
 					try
 					{
@@ -884,16 +882,16 @@ namespace Telbeno.Lmo.UsaService
 				#endregion
 
 				#region == DELETE pins from LmoPinnedItem ==
-				sqlCommandGetDocs = @"
+				sqlCommand = @"
 						DELETE FROM LmoPinnedItem
 						WHERE [PinBelongsToLmoDocument] IN
 						(
 							@csvDocIds
 						)
 ";
-				sqlCommandGetDocs = sqlCommandGetDocs.Replace("@csvDocIds", csvDocIds);
+				sqlCommand = sqlCommand.Replace("@csvDocIds", csvDocIds);
 
-				using (SqlCeCommand comm = new SqlCeCommand(sqlCommandGetDocs, conn))
+				using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 				{
 					try
 					{
@@ -909,16 +907,16 @@ namespace Telbeno.Lmo.UsaService
 				#endregion
 
 				#region == DELETE events from LmoEvent ==
-				sqlCommandGetDocs = @"
+				sqlCommand = @"
 						DELETE FROM LmoEvent
 						WHERE [EventForDocument] IN
 						(
 							@csvDocIds
 						)
 ";
-				sqlCommandGetDocs = sqlCommandGetDocs.Replace("@csvDocIds", csvDocIds);
+				sqlCommand = sqlCommand.Replace("@csvDocIds", csvDocIds);
 
-				using (SqlCeCommand comm = new SqlCeCommand(sqlCommandGetDocs, conn))
+				using (SqlCeCommand comm = new SqlCeCommand(sqlCommand, conn))
 				{
 					try
 					{

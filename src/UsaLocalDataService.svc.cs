@@ -595,7 +595,7 @@ namespace Telbeno.Lmo.UsaService
             // The first two characters of LocalDbPath are taken as the drive, such as "C:", so the
             // path is assumed to start with a drive letter and colon; a UNC or shorter path gives
             // a different prefix or throws.
-            long freeDiskSpaceInByte = this._GetFreeDiskSpace(this.LocalDbPath.Substring(0, 2));
+            long freeDiskSpaceInByte = this.GetFreeDiskSpace(this.LocalDbPath.Substring(0, 2));
             // A zero or negative free-space reading skips the cleanup, so only a positive reading
             // below the limit triggers it. For example, with a limit of 50 MB the threshold is 50
             // * 1024 * 1024 = 52,428,800 bytes. The 1024L literals keep the product in long
@@ -912,7 +912,7 @@ namespace Telbeno.Lmo.UsaService
       // compaction.
       this.ShrinkLocalDb();
 
-      return this._GetFreeDiskSpace(this.LocalDbPath.Substring(0, 2));
+      return this.GetFreeDiskSpace(this.LocalDbPath.Substring(0, 2));
     }
 
     /// <summary>
