@@ -77,7 +77,7 @@ namespace Telbeno.Lmo.UsaService
                         SqlCeDataReader reader = cmd.ExecuteReader();
                         while (reader.Read())
                         {
-                            pinExists = reader.GetInt32(0); ;
+                            pinExists = reader.GetInt32(0);
                         }
                     }
               }
@@ -342,8 +342,7 @@ namespace Telbeno.Lmo.UsaService
                             // 250-character result is cut to its first 200 characters.
                             if (!string.IsNullOrEmpty(item.PinCitation))
                             {
-                                string itemPinCitation = string.Empty;
-                                itemPinCitation = item.PinCitation.Replace(" ","");
+                                string itemPinCitation = item.PinCitation.Replace(" ","");
                                 // The ternary keeps Substring in range when the string is shorter
                                 // than 200 characters.
                                 itemPinCitation = itemPinCitation.Substring(0, itemPinCitation.Length < 200 ? itemPinCitation.Length : 200);
