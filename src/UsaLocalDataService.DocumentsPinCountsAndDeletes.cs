@@ -38,8 +38,8 @@ namespace Telbeno.Lmo.UsaService
 				{
 					cmd.Parameters.AddWithValue( "@UserID", user.UserID );
 					// COUNT(*) always returns one row, so the loop sets the count exactly once.
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) userExistCount = result.GetInt32( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) userExistCount = reader.GetInt32( 0 );
 				}
 			}
 
@@ -116,7 +116,7 @@ namespace Telbeno.Lmo.UsaService
 					}
 					// Immediate mode writes the commit to the file before the call returns.
 					// ShrinkLocalDb runs only after a successful commit.
-					trans.Commit( System.Data.SqlServerCe.CommitMode.Immediate );
+					trans.Commit( CommitMode.Immediate );
 
 					delUserResult	= 0;
 					ShrinkLocalDb();
@@ -160,8 +160,8 @@ namespace Telbeno.Lmo.UsaService
 				using ( var cmd = new SqlCeCommand( qry, conn ) )
 				{
 					cmd.Parameters.AddWithValue( "@LmoDocumentID", doc.DocumentID );
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) docExistCount = result.GetInt32( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) docExistCount = reader.GetInt32( 0 );
 				}
 			}
 
@@ -175,8 +175,8 @@ namespace Telbeno.Lmo.UsaService
 				using ( var cmd = new SqlCeCommand( qry, conn ) )
 				{
 					cmd.Parameters.AddWithValue( "@LmoDocumentType", doc.DocumentType );
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) docTypeId = result.GetInt64( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) docTypeId = reader.GetInt64( 0 );
 				}
 			}
 
@@ -276,8 +276,8 @@ namespace Telbeno.Lmo.UsaService
 				using ( var cmd = new SqlCeCommand( qry, conn ) )
 				{
 					cmd.Parameters.AddWithValue( "@LmoDocumentID", doc.DocumentID );
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) docExistCount = result.GetInt32( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) docExistCount = reader.GetInt32( 0 );
 				}
 			}
 
@@ -291,8 +291,8 @@ namespace Telbeno.Lmo.UsaService
 				using ( var cmd = new SqlCeCommand( qry, conn ) )
 				{
 					cmd.Parameters.AddWithValue( "@LmoDocumentType", doc.DocumentType );
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) docTypeId = result.GetInt64( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) docTypeId = reader.GetInt64( 0 );
 				}
 			}
 
@@ -370,8 +370,8 @@ namespace Telbeno.Lmo.UsaService
 				using ( var cmd = new SqlCeCommand( qry, conn ) )
 				{
 					cmd.Parameters.AddWithValue( "@LmoDocumentID", doc.DocumentID );
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) docExistCount = result.GetInt32( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) docExistCount = reader.GetInt32( 0 );
 				}
 			}
 
@@ -454,7 +454,7 @@ namespace Telbeno.Lmo.UsaService
 							return -1;
 						}
 					}
-					trans.Commit( System.Data.SqlServerCe.CommitMode.Immediate );
+					trans.Commit( CommitMode.Immediate );
 
 					delDocResult	= 0;
 					ShrinkLocalDb();
@@ -524,7 +524,7 @@ namespace Telbeno.Lmo.UsaService
 						return -1;
 					}
 				}
-				trans.Commit( System.Data.SqlServerCe.CommitMode.Immediate );
+				trans.Commit( CommitMode.Immediate );
 
 				delAllPinForUserResult		= 0;
 				ShrinkLocalDb();
@@ -588,8 +588,8 @@ namespace Telbeno.Lmo.UsaService
 				{
 					cmd.Parameters.AddWithValue( "@LmoDocumentId", documentId );
 					cmd.Parameters.AddWithValue( "@UserId", userId );
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) pinCount = result.GetInt32( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) pinCount = reader.GetInt32( 0 );
 				}
 			}
 
@@ -634,17 +634,17 @@ namespace Telbeno.Lmo.UsaService
 				{
 					cmd.Parameters.AddWithValue( "@PinId", pinId );
 					cmd.Parameters.AddWithValue( "@UserId", userId );
-					SqlCeDataReader result = cmd.ExecuteReader();
+					SqlCeDataReader reader = cmd.ExecuteReader();
 					// The GetString and GetDateTime calls throw on NULL columns, so every selected
 					// column must be non-null for each row.
-					while ( result.Read() )
+					while ( reader.Read() )
 					{
 						note						= new LmoNote();
-						note.NoteID					= result.GetString( 0 );
-						note.NoteDateTime			= result.GetDateTime( 1 );
-						note.NoteBody				= result.GetString( 2 );
-						note.UserID					= result.GetString( 3 );
-						note.PinID					= result.GetString( 4 );
+						note.NoteID					= reader.GetString( 0 );
+						note.NoteDateTime			= reader.GetDateTime( 1 );
+						note.NoteBody				= reader.GetString( 2 );
+						note.UserID					= reader.GetString( 3 );
+						note.PinID					= reader.GetString( 4 );
 					}
 				}
 			}
@@ -702,8 +702,8 @@ namespace Telbeno.Lmo.UsaService
 				using ( var cmd = new SqlCeCommand( qry, conn ) )
 				{
 					cmd.Parameters.AddWithValue( "@UserId", userId );
-					SqlCeDataReader result = cmd.ExecuteReader();
-					while ( result.Read() ) pinCount = result.GetInt32( 0 );
+					SqlCeDataReader reader = cmd.ExecuteReader();
+					while ( reader.Read() ) pinCount = reader.GetInt32( 0 );
 				}
 			}
 
