@@ -338,12 +338,12 @@ namespace Telbeno.Lmo.UsaService
 								    // Row numbers start at 1 and follow the ORDER BY of the query,
 								    // so ID gives each row's position in the sorted, filtered
 								    // result that the page range is cut from.
-								    int count2 = 1;
+								    int rowId = 1;
                                     while (reader.Read())
                                     {
 										tempTable.Rows.Add(new object[] 
 									{ 
-										count2++,
+										rowId++,
 										reader.GetString(0), 
 										reader.GetString(1)
 									}
@@ -354,18 +354,18 @@ namespace Telbeno.Lmo.UsaService
                         }
                     }
 						// Adds 1 to the start of the range because the row IDs begin at 1, not 0.
-						const int ZERO_BASED = 1;
+						const int ONE_BASED = 1;
 						// With ID numbered from 1, page pageNum covers IDs (pageNum-1)*pageSize+1
 						// through pageNum*pageSize; for pageSize 20 and pageNum 3 that is IDs 41
 						// to 60. A pageNum below 1 gives a range with no matching rows.
-						string whereClause = "ID >= " + ((pageNum-1)*pageSize+ZERO_BASED) + " AND ID <= " + ((pageNum - 1) * pageSize + pageSize);
+						string whereClause = "ID >= " + ((pageNum-1)*pageSize+ONE_BASED) + " AND ID <= " + ((pageNum - 1) * pageSize + pageSize);
 						string orderClause = "";
 
 						// DataViewRowState.Added matches here because the rows were added and
 						// never accepted.
-						DataRow[] dataRow = tempTable.Select(whereClause, orderClause, DataViewRowState.Added);
+						DataRow[] foundRows = tempTable.Select(whereClause, orderClause, DataViewRowState.Added);
 
-						foreach (DataRow row in dataRow)
+						foreach (DataRow row in foundRows)
 						{
 							LmoUser lmoUser = new LmoUser();
 							lmoUser.UserID = row[1].ToString();
@@ -473,12 +473,12 @@ namespace Telbeno.Lmo.UsaService
 									
 									SqlCeDataReader reader = command.ExecuteReader();
                                    
-                                    int count2 = 1;
+                                    int rowId = 1;
 									while (reader.Read())
                                     {
 										tempTable.Rows.Add(new object[] 
 											{ 
-												count2++,
+												rowId++,
 												reader.GetString(0),
 												reader.GetString(1),
 												reader.GetBoolean(2),
@@ -494,13 +494,13 @@ namespace Telbeno.Lmo.UsaService
                         }
                     }
 
-						const int ZERO_BASED = 1;
-						string whereClause = "ID >= " + ((pageNum-1)*pageSize+ZERO_BASED) + " AND ID <= " + ((pageNum - 1) * pageSize + pageSize);
+						const int ONE_BASED = 1;
+						string whereClause = "ID >= " + ((pageNum-1)*pageSize+ONE_BASED) + " AND ID <= " + ((pageNum - 1) * pageSize + pageSize);
 						string orderClause = "";
 
-						DataRow[] dataRow = tempTable.Select(whereClause, orderClause, DataViewRowState.Added);
+						DataRow[] foundRows = tempTable.Select(whereClause, orderClause, DataViewRowState.Added);
 
-						foreach (DataRow row in dataRow)
+						foreach (DataRow row in foundRows)
 						{
 							LmoDocument lmoDocument = new LmoDocument();
 							lmoDocument.DocumentID = row[1].ToString();
